@@ -2,13 +2,8 @@ using System;
 
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 
-using System.Windows.Interop;
 using System.Windows.Browser;
-using System.Windows.Threading;
 
 using NationalInstruments.SystemApi;
 
