@@ -89,26 +89,26 @@ namespace ExternalHostExample {
             for(int i = 0; i < path.Length - 1; i++) {
                 target = target.GetType().GetProperty(path[i]).GetValue(target);
             }
-            words[0] = path[path.Length - 1];
-            PropertyInfo property = target.GetType().GetProperty(words[0]);
+            string name = path[path.Length - 1];
+            PropertyInfo property = target.GetType().GetProperty(name);
             if(property != null && (!scriptableOnly || property.IsDefined(typeof(ScriptableMemberAttribute)))) {
                 if(values.Length == 0) {
-                    Console.WriteLine(words[0] + " = " + property.GetValue(target));
+                    Console.WriteLine(name + " = " + property.GetValue(target));
                 }
                 else {
                     property.SetValue(target, Convert(values[0], property.PropertyType));
                 }
                 return;
             }
-            MethodInfo method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == words[0]
+            MethodInfo method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == name
                 && m.GetParameters().Length == values.Length && (!scriptableOnly || m.IsDefined(typeof(ScriptableMemberAttribute))));
             if(method == null) {
-                throw new MissingMemberException(target.GetType().Name, words[0]);
+                throw new MissingMemberException(target.GetType().Name, name);
             }
             ParameterInfo[] parameters = method.GetParameters();
             object result = method.Invoke(target, values.Select((v, i) => Convert(v, parameters[i].ParameterType)).ToArray());
             if(method.ReturnType != typeof(void)) {
-                Console.WriteLine(words[0] + " returned " + result);
+                Console.WriteLine(name + " returned " + result);
             }
         }
 
