@@ -44,7 +44,7 @@ namespace NationalInstruments.Config.MAX {
             [ScriptableMember]
             public String RedirectTarget {
                 get {
-                    return _owner._targetUri.Host;
+                    return this._owner != null ? _owner._targetUri.Host : null;
                 }
                 set {
                     if (this._owner != null) {
@@ -58,7 +58,7 @@ namespace NationalInstruments.Config.MAX {
             [ScriptableMember]
             public String TargetPort {
                 get {
-                    return _owner._targetUri.Port.ToString();
+                    return this._owner != null ? _owner._targetUri.Port.ToString() : null;
                 }
                 set {
                     if (this._owner != null) {
@@ -77,7 +77,7 @@ namespace NationalInstruments.Config.MAX {
             [ScriptableMember]
             public bool IsConnected {
                 get {
-                    return _owner.SysApiFramework.IsTargetConnected;
+                    return this._owner != null && _owner.SysApiFramework.IsTargetConnected;
                 }
                 set {
                     if (this._owner != null) {
@@ -90,7 +90,7 @@ namespace NationalInstruments.Config.MAX {
             [ScriptableMember]
             public bool IsSysWebServerRunning {
                 get {
-                    return _owner.SysApiFramework.IsWebServerRunning;
+                    return this._owner != null && _owner.SysApiFramework.IsWebServerRunning;
                 }
                 set {
                     if (this._owner != null) {
@@ -103,7 +103,7 @@ namespace NationalInstruments.Config.MAX {
             [ScriptableMember]
             public bool IsSysWebServerKnown {
                 get {
-                    return _owner.SysApiFramework.IsWebServerKnown;
+                    return this._owner != null && _owner.SysApiFramework.IsWebServerKnown;
                 }
                 set {
                     if (this._owner != null) {
@@ -456,7 +456,7 @@ namespace NationalInstruments.Config.MAX {
             if(string.IsNullOrEmpty(a) && string.IsNullOrEmpty(b)) {
                 return false;
             }
-            return !String.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+            return !String.Equals(a, b, StringComparison.Ordinal);
         }
 
         private void OnRefreshRequested() {

@@ -102,6 +102,12 @@ namespace NationalInstruments.Config.MAX.Tests {
                 Assert.False(app.StartExternalCommunication());
                 Assert.False(app.IsHostedOutsideWIF);
                 Assert.Null(NIAuthenticator.Instance);
+                if(external != null) {
+                    // DefaultSCS stays registered, with no owner.
+                    Assert.Null(DefaultSCS.RedirectTarget);
+                    Assert.Null(DefaultSCS.TargetPort);
+                    Assert.False(DefaultSCS.IsConnected || DefaultSCS.IsSysWebServerRunning || DefaultSCS.IsSysWebServerKnown);
+                }
             }
         }
 
@@ -176,6 +182,9 @@ namespace NationalInstruments.Config.MAX.Tests {
             DefaultSCS.CreateNIAuthSession("cookie2", "operator", "secret", "salt", "key");
             Assert.Equal("operator", NIAuthenticator.Instance.Username);
             Assert.Equal(new[] { "NIAuthRecreating", "NIAuthRecreated" }, _events);
+
+            DefaultSCS.CreateNIAuthSession("cookie2", "operator", "Secret", "salt", "key");
+            Assert.Equal("Secret", NIAuthenticator.Instance.Password);
 
             DefaultSCS.CreateNIAuthSession(null, "operator", "secret", "salt", "key");
             Assert.Null(NIAuthenticator.Instance.Username);
