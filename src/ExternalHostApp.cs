@@ -224,7 +224,7 @@ namespace NationalInstruments.Config.MAX {
                 _scriptableObject.Owner = this;
                 HtmlPage.RegisterScriptableObject("DefaultSCS", _scriptableObject);
 
-                bool? result = new bool?(false);
+                bool? result = false;
                 try {
                     result = _external.Invoke("ConnectSilverlight") as bool?;
                 }
@@ -267,9 +267,8 @@ namespace NationalInstruments.Config.MAX {
             if(IsHostedOutsideWIF) {
                 try {
                     object res = External.Invoke("ShowMessageBox", message, caption, (int)button, (int)icon);
-					int resultInt = Convert.ToInt32(res);
+                    result = (MaxMessageBoxResult)Convert.ToInt32(res);
                     hostHandled = true;
-                    result = (MaxMessageBoxResult)resultInt;
                 }
                 catch(InvalidOperationException) {
                 }
